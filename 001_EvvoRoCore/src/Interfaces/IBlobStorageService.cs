@@ -7,7 +7,7 @@ namespace EvvoRo.Core.Interfaces;
 public interface IBlobStorageService
 {
     Task<long> GetBlobSizeAsync(string blobUrl, CancellationToken cancellationToken = default);
-    Task<string> GetBlobMD5Async(string blobUrl, CancellationToken cancellationToken = default);
+    Task<string?> GetBlobMD5Async(string blobUrl, CancellationToken cancellationToken = default);
     Task<Stream> DownloadChunkAsync(string blobUrl, long startByte, long endByte, CancellationToken cancellationToken = default);
     Task<bool> ValidateBlobAsync(string blobUrl, CancellationToken cancellationToken = default);
 }

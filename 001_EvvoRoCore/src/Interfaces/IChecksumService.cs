@@ -7,5 +7,6 @@ public interface IChecksumService
 {
     Task<string> CalculateChecksumAsync(Stream stream, CancellationToken cancellationToken = default);
     Task<string> CalculateFileChecksumAsync(string filePath, CancellationToken cancellationToken = default);
+    Task<string> CalculateFileChecksumWithProgressAsync(string filePath, IProgress<double>? progress = null, CancellationToken cancellationToken = default);
     Task<bool> ValidateChecksumAsync(string filePath, string expectedChecksum, CancellationToken cancellationToken = default);
 }

@@ -1,4 +1,5 @@
 using Azure;
+using Azure.Core;
 using Azure.Identity;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
@@ -15,7 +16,7 @@ namespace EvvoRo.Core.Services;
 /// </summary>
 public class BlobStorageService : IBlobStorageService
 {
-    private readonly BlobServiceClient _blobServiceClient;
+    private readonly BlobServiceClient? _blobServiceClient;
     private readonly ILogger<BlobStorageService> _logger;
     private readonly DownloadConfiguration _configuration;
     
@@ -23,7 +24,7 @@ public class BlobStorageService : IBlobStorageService
     private readonly HttpClient _sharedHttpClient;
     private readonly BlobClientOptions _sharedClientOptions;
 
-    public BlobStorageService(BlobServiceClient blobServiceClient, ILogger<BlobStorageService> logger, DownloadConfiguration configuration)
+    public BlobStorageService(BlobServiceClient? blobServiceClient, ILogger<BlobStorageService> logger, DownloadConfiguration configuration)
     {
         _blobServiceClient = blobServiceClient;
         _logger = logger;

@@ -1,0 +1,7 @@
+namespace EvvoRo.Core.Models;
+
+public class VerificationProgress
+{
+    public string DownloadId { get; set; } = string.Empty;
+    public double PercentageComplete { get; set; }
+}
