@@ -1,9 +1,12 @@
 using System.Diagnostics;
+using Avalonia;
+using Avalonia.Headless;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
-using EvvoRo.Core.Extensions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+
+[assembly: AvaloniaTestApplication(typeof(EvvoRo.Tests.AzuriteFixture))]
 
 namespace EvvoRo.Tests;
 
@@ -52,20 +55,26 @@ public sealed class AzuriteFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// The services as the program joins them, over in-memory settings: a temporary database and
-    /// small chunks.
+    /// The services as App builds them, from the program's appsettings.json with a temporary
+    /// database, small chunks and the settings given.
     /// </summary>
-    public static ServiceProvider BuildServices(string directory, int chunkSize = 16 * 1024, int maxConcurrentChunks = 2)
+    public static ServiceProvider BuildServices(string directory, params (string Key, string Value)[] settings)
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        var overrides = new Dictionary<string, string?>
         {
             ["DownloadConfiguration:DatabasePath"] = Path.Combine(directory, "downloads.db"),
-            ["DownloadConfiguration:ChunkSize"] = chunkSize.ToString(),
-            ["DownloadConfiguration:MaxConcurrentChunks"] = maxConcurrentChunks.ToString(),
+            ["DownloadConfiguration:ChunkSize"] = "16384",
+            ["DownloadConfiguration:MaxConcurrentChunks"] = "1",
             ["DownloadConfiguration:MaxRetryAttempts"] = "2",
             ["DownloadConfiguration:RetryDelay"] = "00:00:00.050"
-        }).Build();
-        return new ServiceCollection().AddLogging().AddDownloadServices(configuration).BuildServiceProvider();
+        };
+        foreach (var (key, value) in settings) overrides[key] = value;
+        var configuration = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json")
+            .AddInMemoryCollection(overrides)
+            .Build();
+        return App.BuildServices(configuration);
     }
 
     private static void RunScript(string command)
@@ -87,6 +96,9 @@ public sealed class AzuriteFixture : IAsyncLifetime
         }
         return directory.FullName;
     }
+
+    // The headless Avalonia platform for the [AvaloniaFact] tests, with the program's App.
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
 [CollectionDefinition("Azurite")]

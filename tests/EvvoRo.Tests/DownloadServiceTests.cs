@@ -16,7 +16,7 @@ public sealed class DownloadServiceTests : IDisposable
     public DownloadServiceTests(AzuriteFixture azurite)
     {
         _azurite = azurite;
-        _services = AzuriteFixture.BuildServices(_directory, maxConcurrentChunks: 1);
+        _services = AzuriteFixture.BuildServices(_directory);
         _downloads = _services.GetRequiredService<IDownloadService>();
     }
 

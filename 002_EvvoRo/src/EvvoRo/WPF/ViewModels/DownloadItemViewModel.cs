@@ -82,13 +82,13 @@ public partial class DownloadItemViewModel : ObservableObject
     /// <summary>
     /// Removal is blocked only while downloading, so any other status, including Paused, allows it.
     /// </summary>
-    public bool CanRemove => Status != DownloadStatus.Downloading && !IsAnyOperationInProgress;
-    public bool CanPause => Status == DownloadStatus.Downloading && !IsAnyOperationInProgress;
+    public bool CanRemove => Status != DownloadStatus.InProgress && !IsAnyOperationInProgress;
+    public bool CanPause => Status == DownloadStatus.InProgress && !IsAnyOperationInProgress;
     public bool CanResume => Status == DownloadStatus.Paused && !IsAnyOperationInProgress;
     /// <summary>
     /// Cancel is offered while downloading or paused, but never while another operation is running.
     /// </summary>
-    public bool CanCancel => (Status == DownloadStatus.Downloading || Status == DownloadStatus.Paused) && !IsAnyOperationInProgress;
+    public bool CanCancel => (Status == DownloadStatus.InProgress || Status == DownloadStatus.Paused) && !IsAnyOperationInProgress;
 
     public DownloadItemViewModel(DownloadItem downloadItem)
     {
@@ -188,7 +188,7 @@ public partial class DownloadItemViewModel : ObservableObject
         OnPropertyChanged(nameof(CanCancel));
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         if (bytes == 0) return "0 B";
 
