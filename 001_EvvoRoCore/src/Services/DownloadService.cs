@@ -111,7 +111,6 @@ public class DownloadService : IDownloadService
         }
 
         download.Status = DownloadStatus.InProgress;
-        await _stateRepository.UpdateDownloadProgressAsync(downloadId, download.DownloadedSize, download.Status, cancellationToken);
         DownloadResumed?.Invoke(this, download);
         StartTransfer(download);
     }
