@@ -177,7 +177,7 @@ public sealed class DownloadServiceTests : IDisposable
         return id;
     }
 
-    internal static Task<T> NextEventAsync<T>(Action<EventHandler<T>> subscribe, Func<T, bool> match)
+    private static Task<T> NextEventAsync<T>(Action<EventHandler<T>> subscribe, Func<T, bool> match)
     {
         var source = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         subscribe((_, e) =>

@@ -166,14 +166,9 @@ public class DownloadService : IDownloadService
             return;
         }
 
+        // The transfer ends quietly on cancellation, so awaiting it only waits.
         running.Cancellation.Cancel();
-        try
-        {
-            await running.Transfer;
-        }
-        catch (OperationCanceledException)
-        {
-        }
+        await running.Transfer;
         running.Cancellation.Dispose();
     }
 
