@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Azure.Storage.Blobs;
 using EvvoRo.Core.Interfaces;
 using EvvoRo.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -49,6 +50,24 @@ public sealed class DownloadServiceTests : IDisposable
         Assert.All(stored.Chunks, c => Assert.True(c.IsCompleted));
         Assert.Equal(99_999, stored.Chunks[^1].EndByte);
         Assert.Equal(id, Assert.Single(await _downloads.GetAllDownloadsAsync()).Id);
+    }
+
+    [Fact]
+    public async Task Private_blob_downloads_with_the_configured_connection_string()
+    {
+        var container = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient("private");
+        await container.CreateIfNotExistsAsync();
+        var content = AzuriteFixture.RandomBytes(50_000);
+        await container.GetBlobClient("setup.bin").UploadAsync(BinaryData.FromBytes(content), overwrite: true);
+        using var services = AzuriteFixture.BuildServices(_directory, ("ConnectionStrings:AzureStorage", "UseDevelopmentStorage=true"));
+        var downloads = services.GetRequiredService<IDownloadService>();
+        var path = Path.Combine(_directory, "private.bin");
+        var completed = NextEventAsync<DownloadItem>(h => downloads.DownloadCompleted += h, d => d.LocalPath == path);
+
+        await downloads.StartDownloadAsync(container.GetBlobClient("setup.bin").Uri.ToString(), path);
+
+        Assert.Equal(DownloadStatus.Completed, (await completed).Status);
+        Assert.Equal(content, await File.ReadAllBytesAsync(path));
     }
 
     [Fact]

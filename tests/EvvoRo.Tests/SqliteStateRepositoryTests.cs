@@ -47,8 +47,9 @@ public sealed class SqliteStateRepositoryTests : IDisposable
         Assert.NotNull(download);
         Assert.Equal(("http://storage.test/container/setup.exe", "/downloads/setup.exe", 300L, 100L, DownloadStatus.InProgress, 100),
             (download.BlobUrl, download.LocalPath, download.TotalSize, download.DownloadedSize, download.Status, download.ChunkSize));
-        Assert.Equal(createdAt, download.CreatedAt.ToUniversalTime());
-        Assert.Equal(createdAt.AddSeconds(1), download.StartedAt?.ToUniversalTime());
+        Assert.Equal((createdAt, DateTimeKind.Utc), (download.CreatedAt, download.CreatedAt.Kind));
+        Assert.Equal((createdAt.AddSeconds(1), DateTimeKind.Utc), (download.StartedAt, download.StartedAt?.Kind));
+        Assert.Equal((createdAt.AddSeconds(2), DateTimeKind.Utc), (download.Chunks[0].CompletedAt, download.Chunks[0].CompletedAt?.Kind));
         Assert.Null(download.CompletedAt);
         Assert.Null(download.ErrorMessage);
         Assert.Equal([0, 1], download.Chunks.Select(c => c.Index));
@@ -70,7 +71,7 @@ public sealed class SqliteStateRepositoryTests : IDisposable
 
         var stored = await repository.GetDownloadAsync("id");
         Assert.Equal((200L, DownloadStatus.Retrying, 300L), (stored!.DownloadedSize, stored.Status, stored.TotalSize));
-        Assert.Equal(download.StartedAt, stored.StartedAt?.ToUniversalTime());
+        Assert.Equal(download.StartedAt, stored.StartedAt);
         var chunks = (await repository.GetChunksAsync("id")).ToList();
         Assert.Equal(2, chunks.Count);
         Assert.Equal(("def==", true), (chunks[1].Checksum, chunks[1].IsCompleted));

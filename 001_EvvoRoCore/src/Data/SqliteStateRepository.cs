@@ -1,3 +1,4 @@
+using System.Globalization;
 using EvvoRo.Core.Interfaces;
 using EvvoRo.Core.Models;
 using Microsoft.Data.Sqlite;
@@ -276,7 +277,7 @@ public class SqliteStateRepository : IStateRepository, IDisposable
                     EndByte = reader.GetInt64(endByteOrdinal),
                     IsCompleted = reader.GetInt32(isCompletedOrdinal) == 1,
                     Checksum = reader.IsDBNull(checksumOrdinal) ? null : reader.GetString(checksumOrdinal),
-                    CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal))
+                    CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
                 });
             }
             
@@ -336,7 +337,7 @@ public class SqliteStateRepository : IStateRepository, IDisposable
                 EndByte = reader.GetInt64(endByteOrdinal),
                 IsCompleted = reader.GetInt32(isCompletedOrdinal) == 1,
                 Checksum = reader.IsDBNull(checksumOrdinal) ? null : reader.GetString(checksumOrdinal),
-                CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal))
+                CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
             });
         }
         
@@ -392,9 +393,9 @@ public class SqliteStateRepository : IStateRepository, IDisposable
             TotalSize = reader.GetInt64(totalSizeOrdinal),
             DownloadedSize = reader.GetInt64(downloadedSizeOrdinal),
             Status = (DownloadStatus)reader.GetInt32(statusOrdinal),
-            CreatedAt = DateTime.Parse(reader.GetString(createdAtOrdinal)),
-            StartedAt = reader.IsDBNull(startedAtOrdinal) ? null : DateTime.Parse(reader.GetString(startedAtOrdinal)),
-            CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal)),
+            CreatedAt = DateTime.Parse(reader.GetString(createdAtOrdinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+            StartedAt = reader.IsDBNull(startedAtOrdinal) ? null : DateTime.Parse(reader.GetString(startedAtOrdinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+            CompletedAt = reader.IsDBNull(completedAtOrdinal) ? null : DateTime.Parse(reader.GetString(completedAtOrdinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
             ErrorMessage = reader.IsDBNull(errorMessageOrdinal) ? null : reader.GetString(errorMessageOrdinal),
             Checksum = reader.IsDBNull(checksumOrdinal) ? null : reader.GetString(checksumOrdinal),
             ChunkSize = reader.GetInt32(chunkSizeOrdinal)

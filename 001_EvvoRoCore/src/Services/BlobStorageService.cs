@@ -11,8 +11,8 @@ using Microsoft.Extensions.Logging;
 namespace EvvoRo.Core.Services;
 
 /// <summary>
-/// Builds every blob client from one shared options object and transport, so all calls share a
-/// single connection pool capped at 10 connections per server.
+/// Builds every blob client read by URL alone from one shared options object and transport, so
+/// those calls share a single connection pool capped at 10 connections per server.
 /// </summary>
 public class BlobStorageService : IBlobStorageService
 {
@@ -184,13 +184,19 @@ public class BlobStorageService : IBlobStorageService
     }
 
     /// <summary>
-    /// _blobServiceClient is not used here; credentials must travel in the URL itself, for example
-    /// a SAS query string.
+    /// A blob in the account of _blobServiceClient goes through that client and its credentials;
+    /// any other blob is read by its URL alone, so credentials must travel in the URL itself, for
+    /// example a SAS query string.
     /// </summary>
     private BlobClient CreateBlobClient(string blobUrl)
     {
         // Performance optimization: Reuse shared BlobClientOptions to enable connection pooling
         var uri = new Uri(blobUrl);
+        var blobUri = new BlobUriBuilder(uri);
+        if (_blobServiceClient != null && blobUri.AccountName == _blobServiceClient.AccountName)
+        {
+            return _blobServiceClient.GetBlobContainerClient(blobUri.BlobContainerName).GetBlobClient(blobUri.BlobName);
+        }
         
         return new BlobClient(uri, _sharedClientOptions);
     }

@@ -76,9 +76,8 @@ public class ChecksumService : IChecksumService
     {
         var calculatedChecksum = await CalculateFileChecksumAsync(filePath, cancellationToken);
         
-        // Ignoring case matters if a caller passes a hex checksum, but base64 is case-sensitive,
-        // so two different base64 values that differ only in case would still match.
-        var isValid = string.Equals(calculatedChecksum, expectedChecksum, StringComparison.OrdinalIgnoreCase);
+        // Base64 is case-sensitive, so two values that differ only in case are different digests.
+        var isValid = string.Equals(calculatedChecksum, expectedChecksum, StringComparison.Ordinal);
         
         return isValid;
     }
