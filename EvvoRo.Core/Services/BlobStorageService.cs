@@ -147,8 +147,7 @@ public class BlobStorageService : IBlobStorageService
             var downloadResponse = await blobClient.DownloadContentAsync(downloadOptions, cancellationToken);
             
             // Convert to stream for consistent handling
-            var memoryStream = new MemoryStream(downloadResponse.Value.Content.ToArray());
-            return memoryStream;
+            return new MemoryStream(downloadResponse.Value.Content.ToArray());
         }
         catch (OperationCanceledException)
         {

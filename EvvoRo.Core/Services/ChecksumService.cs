@@ -15,9 +15,7 @@ public class ChecksumService : IChecksumService
         
         var hashBytes = await md5.ComputeHashAsync(stream, cancellationToken);
         
-        var base64Checksum = Convert.ToBase64String(hashBytes);
-        
-        return base64Checksum;
+        return Convert.ToBase64String(hashBytes);
     }
 
     public async Task<string> CalculateFileChecksumAsync(string filePath, CancellationToken cancellationToken = default)
@@ -67,9 +65,7 @@ public class ChecksumService : IChecksumService
         // Final progress report
         progress?.Report(100.0);
         
-        var base64Checksum = Convert.ToBase64String(hashBytes);
-        
-        return base64Checksum;
+        return Convert.ToBase64String(hashBytes);
     }
 
     public async Task<bool> ValidateChecksumAsync(string filePath, string expectedChecksum, CancellationToken cancellationToken = default)
@@ -77,8 +73,6 @@ public class ChecksumService : IChecksumService
         var calculatedChecksum = await CalculateFileChecksumAsync(filePath, cancellationToken);
         
         // Base64 is case-sensitive, so two values that differ only in case are different digests.
-        var isValid = string.Equals(calculatedChecksum, expectedChecksum, StringComparison.Ordinal);
-        
-        return isValid;
+        return string.Equals(calculatedChecksum, expectedChecksum, StringComparison.Ordinal);
     }
 }
